@@ -1,0 +1,16 @@
+// Stand-in for the Just Vault mod (com.brightfen.justvault): its plugin and its VaultController type, which Compat looks for.
+using BepInEx;
+
+namespace JustVault
+{
+    [BepInPlugin("com.brightfen.justvault", "Just Vault", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+    }
+
+    public class VaultController
+    {
+        // Set by a test: whether it is vaulting now (nothing in this stand-in reads it).
+        public static bool Vaulting;
+    }
+}
