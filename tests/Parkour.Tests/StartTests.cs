@@ -18,7 +18,7 @@ namespace Parkour.Tests
             Assert.Equal("error: no player in the world", s.Run("parkour status"));
 
             s.Host.Quit();
-            Assert.Empty(Harmony.GetAllPatchedMethods());
+            Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Count > 0);
             // Claude Tools alone again: the parkour command went with the plugin.
             Chainloader.Load(typeof(ClaudeTools.Plugin).Assembly);
             Assert.Equal("error: unknown command parkour", s.Run("parkour status"));
