@@ -23,6 +23,9 @@ public class Character : MonoBehaviour
     public const float SafeFall = 4f;
     public const float MaxHealth = 100f;
 
+    private static readonly int s_onGround = ZSyncAnimation.GetHash("onGround");
+    private static readonly int s_forwardSpeed = ZSyncAnimation.GetHash("forward_speed");
+
     protected Rigidbody m_body;
     protected CapsuleCollider m_collider;
     protected ZNetView m_nview;
@@ -175,6 +178,12 @@ public class Character : MonoBehaviour
             if (m_moveDir.sqrMagnitude > 0.01f) flat = Vector3.MoveTowards(flat, target, m_airControl * dt);
             m_body.linearVelocity = new Vector3(flat.x, v.y, flat.z);
             m_currentVel = flat;
+        }
+        // The animator follows the legs: the feet down on the ground, and the speed they carry the body at.
+        if (m_zanim != null)
+        {
+            m_zanim.SetBool(s_onGround, IsOnGround());
+            m_zanim.SetFloat(s_forwardSpeed, IsOnGround() ? m_currentVel.magnitude : 0f);
         }
     }
 

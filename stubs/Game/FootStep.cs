@@ -1,7 +1,8 @@
-// Stand-in for the game's FootStep: the sound of a body's steps. While the body walks on the
-// ground it takes a step with each foot in turn, chooses the step effect for the ground underfoot
-// and the way the body moves, and sends it to everybody through the "Step" RPC; receiving the RPC
-// plays the effect, which here means recording it in m_played.
+// Stand-in for the game's FootStep: the sound of a body's steps. While the body's walk or run
+// animation plays (the animator has the feet down and a forward speed; in the game its events
+// bring each foot down) it takes a step with each foot in turn, chooses the step effect for the
+// ground underfoot and the way the body moves, and sends it to everybody through the "Step" RPC;
+// receiving the RPC plays the effect, which here means recording it in m_played.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -78,7 +79,11 @@ public class FootStep : MonoBehaviour
     public List<StepEffect> m_stepEffects;
     public readonly List<PlayedStep> m_played = new List<PlayedStep>();
 
+    static readonly int s_onGround = ZSyncAnimation.GetHash("onGround");
+    static readonly int s_forwardSpeed = ZSyncAnimation.GetHash("forward_speed");
+
     ZNetView m_nview;
+    ZSyncAnimation m_zanim;
     bool m_registered;
     Character m_character;
     Rigidbody m_body;
@@ -124,7 +129,8 @@ public class FootStep : MonoBehaviour
         Register();
         if (m_character == null) m_character = GetComponent<Character>();
         if (m_body == null) m_body = GetComponent<Rigidbody>();
-        if (m_character == null || m_body == null || !m_character.IsOnGround())
+        if (m_zanim == null) m_zanim = GetComponent<ZSyncAnimation>();
+        if (m_character == null || m_body == null || m_zanim == null || !m_zanim.GetBool(s_onGround))
         {
             m_stepTimer = 0f;
             return;
@@ -132,7 +138,7 @@ public class FootStep : MonoBehaviour
 
         Vector3 v = m_body.linearVelocity;
         v.y = 0f;
-        if (v.magnitude <= 0.5f)
+        if (v.magnitude <= 0.5f || m_zanim.GetFloat(s_forwardSpeed) <= 0.5f)
         {
             m_stepTimer = 0f;
             return;
