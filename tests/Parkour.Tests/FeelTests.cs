@@ -45,6 +45,8 @@ namespace Parkour.Tests
             Assert.InRange(FromEdge(right.position, edge), 0f, 0.4f);
             Assert.True(left.position.y > Bone(p, "Head").position.y && right.position.y > Bone(p, "Head").position.y);
             Assert.True(right.position.x - left.position.x > 0.3f, "the hands apart along the edge");
+            // Nothing the posing does in LateUpdate threw (the engine would log it and go on).
+            Assert.Empty(UnityEngine.Engine.Errors);
         }
 
         // At rest the hands hang at the hips, more than a metre below any edge near by.
