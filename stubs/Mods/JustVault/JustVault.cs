@@ -8,9 +8,8 @@ namespace JustVault
     {
     }
 
+    // Compat finds Just Vault by this type's name.
     public class VaultController
     {
-        // Set by a test: whether it is vaulting now (nothing in this stand-in reads it).
-        public static bool Vaulting;
     }
 }
