@@ -189,7 +189,7 @@ internal static class Tools
         // Moves.Done is read from the count taken before the drive, so only records added during
         // this try are reported.
         List<Moves.Record> did = Moves.Done.Skip(before).ToList();
-        // A ledge try counts as done when the player hung from the edge.
+        // A ledge try counts as done when the player hung from the edge, or hangs there still.
         Move expected = kind == "wallrun" ? Move.WallRun
             : kind == "walljump" ? Move.WallJump
             : kind == "climb" ? Move.Climb
@@ -197,7 +197,7 @@ internal static class Tools
         output(new JObject
         {
             ["move"] = kind,
-            ["happened"] = did.Any(r => r.Move == expected.ToString()),
+            ["happened"] = did.Any(r => r.Move == expected.ToString()) || Moves.State == expected,
             ["pulledUp"] = did.Any(r => r.Move == "PullUp" && r.Ended == "pulled up"),
             ["states"] = states,
             ["moves"] = new JArray(did.Select(Json)),

@@ -25,6 +25,11 @@ namespace Parkour.Tests
             Assert.Equal("the bar ran out", (string)hang["ended"]);
             Assert.InRange((float)hang["seconds"], 2.9f, 3.1f); // HangSeconds at skill 0
             Assert.Contains("[TopLeft] Hanging: forward or jump to pull up, crouch or back to let go", s.Printed);
+
+            // At skill 60 the hang (4.8 s) outlasts the try: still a hang.
+            o = s.Json("spawn -20 0 10.4 0\nparkour skill 60\nparkour try ledge");
+            Assert.True((bool)o["happened"], o.ToString());
+            Assert.Equal("Hang", (string)s.Json("parkour status")["state"]);
         }
 
         [Fact]

@@ -74,8 +74,11 @@ namespace Parkour.Tests
         [Fact]
         public void AutoRollAtSkill60AndNotAtSkill10()
         {
-            using var s = new Session();
-            s.Run(Play.Floor);
+            using var s = new Session(Session.Settings("[2 - Strengths]", "SkillGain = 10"));
+            // Reaching AutoRollLevel (50) by a move says so.
+            s.Run(Play.Floor + "spawn 0 0 0 0\nparkour skill 49\nparkour try slide");
+            Assert.Contains("[Center] Parkour: you now roll by yourself", s.Printed);
+
             foreach (var (level, rolls) in new[] { (60, true), (10, false) })
             {
                 var o = s.Json($"spawn 0 0 0 0\nparkour skill {level}\nparkour try roll height=9 auto");
