@@ -64,7 +64,7 @@ namespace Parkour.Tests
             Assert.Equal(10f, (float)Play.Move(roll["moves"], "Roll")["stamina"]); // the dodge's
             Assert.DoesNotContain("[TopLeft] Press crouch just before landing to roll", s.Printed);
 
-            // At skill 1 "auto" does not roll: the same fall, no crouch.
+            // At skill 0 "auto" does not roll: the same fall, no crouch.
             var fall = s.Json("spawn 0 0 0 0\nparkour try roll height=9 auto");
             Assert.False((bool)fall["rolled"], fall.ToString());
             Assert.True((float)roll["healthLost"] < 5f && (float)fall["healthLost"] > 30f, $"{roll}\n{fall}");
