@@ -29,10 +29,14 @@ namespace Example
         {
             World.Reset();
             Paths.SetRoot(Root);
-            Localization.SetupLanguage(Language);
-            // A dedicated server has no player and no screen.
+            // A dedicated server has no player and no screen, only the language; World.Start sets
+            // the language with the rest.
             if (ServerPort == 0) World.Start(Language);
-            if (ServerPort != 0) ZNet.StartServer(ServerPort);
+            else
+            {
+                Localization.SetupLanguage(Language);
+                ZNet.StartServer(ServerPort);
+            }
             if (ConnectPort != 0) ZNet.Connect(ConnectPort);
             var plugins = new List<Assembly> { typeof(ClaudeTools.Plugin).Assembly, typeof(Parkour.Plugin).Assembly };
             plugins.AddRange(Mods.Select(Assembly.LoadFrom));

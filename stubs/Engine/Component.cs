@@ -69,7 +69,6 @@ namespace UnityEngine
             }
             return Engine.Start(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_owner == this) Engine.Stop(routine); }
         public void StopAllCoroutines()
         {
             foreach (var c in Engine.s_coroutines.Where(c => c.m_owner == this).ToList()) Engine.Stop(c);

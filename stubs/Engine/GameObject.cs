@@ -34,7 +34,6 @@ namespace UnityEngine
         public int layer { get => m_layer; set => m_layer = value; }
         public string tag { get => m_tag; set => m_tag = value ?? "Untagged"; }
         public bool CompareTag(string t) => m_tag == t;
-        public bool activeSelf => m_active;
         public bool activeInHierarchy
         {
             get

@@ -51,13 +51,10 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity;
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public bool isKinematic;
         public bool useGravity = true;
-        public float mass = 1f;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
     public struct RaycastHit

@@ -85,7 +85,6 @@ namespace UnityEngine
             if (colors == null || colors.Length != width * height) throw new ArgumentException("SetPixels32: the array must hold width * height pixels.");
             m_pixels = (Color32[])colors.Clone();
         }
-        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         // Uploading to the graphics card is the engine's part; the pixels are kept as they are.
         public void Apply() { }
     }

@@ -44,7 +44,6 @@ namespace UnityEngine
             var q = m_parent == null ? p : m_parent.InverseTransformPoint(p);
             return Quaternion.Inverse(m_localRotation) * (q - m_localPosition);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public Transform parent => m_parent;

@@ -24,8 +24,6 @@ public class SEMan
         return true;
     }
 
-    public bool RemoveStatusEffect(int nameHash) => m_statusEffects.Remove(nameHash);
-
     public bool HaveStatusEffect(int nameHash) => m_statusEffects.Contains(nameHash);
 
     // None of the effects in this world (being wet) changes these; the hooks keep a cost from going below zero.

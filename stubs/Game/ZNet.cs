@@ -28,7 +28,6 @@ public class ZNet : MonoBehaviour
     const int ConnectSeconds = 10;
 
     bool m_isServer;
-    bool m_isDedicated;
     long m_uid;
     int m_port;
     volatile bool m_closed;
@@ -68,7 +67,6 @@ public class ZNet : MonoBehaviour
         var go = new GameObject(name);
         ZNet net = go.AddComponent<ZNet>();
         net.m_isServer = server;
-        net.m_isDedicated = server;
         net.m_port = port;
         net.m_uid = System.Random.Shared.NextInt64(1, long.MaxValue);
         ZRoutedRpc.instance = new ZRoutedRpc(net, server, net.m_uid);
@@ -96,8 +94,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-
-    public bool IsDedicated() => m_isDedicated;
 
     public List<ZNetPeer> GetPeers() => m_peers;
 

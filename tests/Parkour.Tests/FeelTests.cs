@@ -19,10 +19,6 @@ namespace Parkour.Tests
         const string Edge = "box 0 -0.5 0 80 1 80\nbox -20 1.3 12 10 2.6 2\ndevcommands\nspawn -20 0 10.4 0";
         const string Hang = "hold Forward\npress Jump\nwait 1";
 
-        static readonly int PoseKey = "parkour_pose".GetStableHashCode();
-        static readonly int EdgeKey = "parkour_edge".GetStableHashCode();
-        static readonly int NormalKey = "parkour_normal".GetStableHashCode();
-
         // Runs a command as the host does, calling each after every frame of it.
         static string During(Session s, string line, Action each)
         {
@@ -239,25 +235,25 @@ namespace Parkour.Tests
             using var s = new Session();
             s.Run(Edge + "\n" + Hang);
             var zdo = s.Player.GetComponent<ZNetView>().GetZDO();
-            Assert.Equal(11, zdo.GetInt(PoseKey));
-            Assert.True(Vector3.Distance(new Vector3(-20f, 2.6f, 11f), zdo.GetVec3(EdgeKey, Vector3.zero)) < 0.01f);
-            Assert.Equal(new Vector3(0f, 0f, -1f), zdo.GetVec3(NormalKey, Vector3.zero));
+            Assert.Equal(11, zdo.GetInt(Share.PoseKey));
+            Assert.True(Vector3.Distance(new Vector3(-20f, 2.6f, 11f), zdo.GetVec3(Share.EdgeKey, Vector3.zero)) < 0.01f);
+            Assert.Equal(new Vector3(0f, 0f, -1f), zdo.GetVec3(Share.NormalKey, Vector3.zero));
             s.Run("release Forward\npress Crouch\nwait 0.5");
-            Assert.Equal(10, zdo.GetInt(PoseKey));
+            Assert.Equal(10, zdo.GetInt(Share.PoseKey));
 
             // Someone else's player (its ZDO owned elsewhere) hanging from the same edge, 4 m along.
             var other = World.SpawnPlayer(new Vector3(-16f, 0.4f, 10.58f), 0f, local: false);
             s.Run("wait 0.2");
             HandsAtRest(other);
             var theirs = other.GetComponent<ZNetView>().GetZDO();
-            theirs.Set(EdgeKey, new Vector3(-16f, 2.6f, 11f));
-            theirs.Set(NormalKey, new Vector3(0f, 0f, -1f));
-            theirs.Set(PoseKey, 11);
+            theirs.Set(Share.EdgeKey, new Vector3(-16f, 2.6f, 11f));
+            theirs.Set(Share.NormalKey, new Vector3(0f, 0f, -1f));
+            theirs.Set(Share.PoseKey, 11);
             s.Run("wait 0.5");
             HandsOnEdge(other, new Vector3(-16f, 2.6f, 11f));
 
             // The pose cleared, the hands go back.
-            theirs.Set(PoseKey, 10);
+            theirs.Set(Share.PoseKey, 10);
             s.Run("wait 0.5");
             HandsAtRest(other);
         }
@@ -271,9 +267,9 @@ namespace Parkour.Tests
             {
                 var p = World.SpawnPlayer(new Vector3(x, 0.4f, z), 0f, local: false);
                 var zdo = p.GetComponent<ZNetView>().GetZDO();
-                zdo.Set(EdgeKey, new Vector3(x, 2.6f, z + edgeAway));
-                if (normal) zdo.Set(NormalKey, new Vector3(0f, 0f, -1f));
-                zdo.Set(PoseKey, pose);
+                zdo.Set(Share.EdgeKey, new Vector3(x, 2.6f, z + edgeAway));
+                if (normal) zdo.Set(Share.NormalKey, new Vector3(0f, 0f, -1f));
+                zdo.Set(Share.PoseKey, pose);
                 return p;
             }
             var others = new[]
