@@ -197,7 +197,8 @@ namespace Parkour
 
                 // If anything solid stands in front of you above the top, this isn't the
                 // edge to come over — it's a wall with the edge behind it.
-                for (float f = 0.25f; f <= 0.95f; f += 0.35f)
+                // Rays go 0.25, 0.6 and 0.95 above the top; 0.96 leaves room for float drift.
+                for (float f = 0.25f; f <= 0.96f; f += 0.35f)
                 {
                     Vector3 ray = new Vector3(origin.x, down.point.y + f, origin.z);
                     // This ray reaches 0.15 past the probe, a little further than the face ray

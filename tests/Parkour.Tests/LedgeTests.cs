@@ -61,6 +61,17 @@ namespace Parkour.Tests
         }
 
         [Fact]
+        public void SomethingSolidOverTheTopMakesItNoLedge()
+        {
+            using var s = new Session();
+            s.Run(Play.Floor + "box -20 1 12 10 2 2\nspawn -20 0 10.4 0\nwait 0.2");
+            Assert.True(Walls.FindLedge(s.Player, Vector3.forward, out _));
+            // A beam just over the front of the top, 0.8 to 1.2 m above it: met by the highest ray only.
+            s.Run("box -20 3 11.1 10 0.4 0.2");
+            Assert.False(Walls.FindLedge(s.Player, Vector3.forward, out _));
+        }
+
+        [Fact]
         public void AThinBlockIsVaultedOver()
         {
             using var s = new Session();

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using CyleVel.Shared;
+using HarmonyLib;
 using Xunit;
 
 namespace Parkour.Tests
@@ -66,6 +68,13 @@ namespace Parkour.Tests
             Assert.Equal("Wand 2-5 s", Description());
             Assert.Equal("Parkour", Translations.T("parkour_skill"));
             Assert.Equal("parkour_nothing_here", Translations.T("parkour_nothing_here"));
+
+            // Words another mod gives only for French, for a key the game has: the game's own word
+            // stays when they go.
+            AccessTools.Method(typeof(Localization), "AddWord").Invoke(Localization.instance, new object[] { "game_word", "Spiel" });
+            Translations.AddWords("other", "French", new Dictionary<string, string> { ["game_word"] = "Jeu" });
+            Translations.RemoveWords("other");
+            Assert.Equal("Spiel", Localization.instance.Localize("$game_word"));
         }
     }
 }

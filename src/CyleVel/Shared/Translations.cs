@@ -47,8 +47,8 @@ namespace CyleVel.Shared
         private static readonly Dictionary<string, Dictionary<string, Dictionary<string, string>>> Runtime =
             new Dictionary<string, Dictionary<string, Dictionary<string, string>>>();
         /// <summary>
-        /// This holds every key any group has given, in any language, so that Unload can put back
-        /// or remove each one.
+        /// This holds every key any group has given that went into the game's table, so that
+        /// Unload can put back or remove each one.
         /// </summary>
         private static readonly HashSet<string> _runtimeGiven = new HashSet<string>();
 
@@ -328,10 +328,11 @@ namespace CyleVel.Shared
             foreach (string stale in _runtimeGiven)
                 if (!shown.ContainsKey(stale)) gameWords?.Remove(stale);
             _runtimeGiven.Clear();
-            // Keys are collected across every language, not just the selected one.
+            // Only keys written below count: a key given just for a language not selected never
+            // reaches the game's table.
             foreach (Dictionary<string, Dictionary<string, string>> byLanguage in Runtime.Values)
                 foreach (Dictionary<string, string> words in byLanguage.Values)
-                    foreach (string key in words.Keys) _runtimeGiven.Add(key);
+                    foreach (string key in words.Keys) if (shown.ContainsKey(key)) _runtimeGiven.Add(key);
 
             // The set is stored unfilled, so Show and Refresh can fill the blanks again with
             // current values.
@@ -370,6 +371,9 @@ namespace CyleVel.Shared
             {
                 case 'n': return "\n";
                 case 't': return "\t";
+                case 'r': return "\r";
+                case 'b': return "\b";
+                case 'f': return "\f";
                 case 'u': return ((char)Convert.ToInt32(e.Substring(1), 16)).ToString();
                 default: return e;
             }
