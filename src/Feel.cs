@@ -15,7 +15,7 @@ namespace Parkour;
 // "Step" RPC.
 internal static class Feel
 {
-    private const float StepEvery     = 0.30f;   // one commit, at this pace
+    private const float StepEvery     = 0.30f;   // one step, at this pace
     private const float RollDegrees   = 8f;      // the horizon's tilt in a wallrun
     private const float RollEase      = 0.25f;
     private const float FovAdd        = 6f;
@@ -186,7 +186,7 @@ internal static class Feel
     private static Vector3 Foot(Player p, Walls.Wall wall)
     {
         FootStep step = p.GetComponent<FootStep>();
-        Vector3 best = p.transform.position + Vector3.up * StepEvery;
+        Vector3 best = p.transform.position + Vector3.up * 0.3f;
         float nearest = float.MaxValue;
         if (step != null)
             foreach (Transform foot in step.m_feet)

@@ -661,7 +661,7 @@ namespace Parkour
       _since += dt;
       // Rechecks the edge every 0.3 s, on the first frame past each multiple. The hang point found
       // at the grab is kept, so the body does not jump to the new hit.
-      if (_since > DrawAfter && Mathf.Repeat(_since, DrawAfter) < dt)
+      if (_since > 0.3f && Mathf.Repeat(_since, 0.3f) < dt)
         if (!Walls.FindLedge(p, -_ledge.Normal, out var fresh, 0.5f, 2.6f)) { LetGo(p, body, "the edge is gone"); return; }
         else { fresh.Hang = _ledge.Hang; _ledge = fresh; }
       if (_since >= _hangFor) { LetGo(p, body, "the bar ran out"); return; }
@@ -688,7 +688,7 @@ namespace Parkour
       }
 
       // Sideways input past 0.3 shimmies; smaller stick drift is ignored.
-      if (Plugin.Shimmy.Value && Mathf.Abs(Controls.Move.x) > DrawAfter) Shimmy(p, Mathf.Sign(Controls.Move.x), dt);
+      if (Plugin.Shimmy.Value && Mathf.Abs(Controls.Move.x) > 0.3f) Shimmy(p, Mathf.Sign(Controls.Move.x), dt);
 
       // ease onto the grab point, then stay; feet drop against the wall
       var gap = _ledge.Hang - p.transform.position;
@@ -718,7 +718,7 @@ namespace Parkour
       // normal.
       stand += inward * (p.GetCollider().radius + 0.02f - Vector3.Dot(stand - next.Edge, inward));
       // Drops at most 1 m/s and never more than 0.3 m below the current hang height.
-      stand.y = Mathf.MoveTowards(stand.y, Mathf.Max(next.Hang.y, _ledge.Hang.y - DrawAfter), dt);
+      stand.y = Mathf.MoveTowards(stand.y, Mathf.Max(next.Hang.y, _ledge.Hang.y - 0.3f), dt);
       if (!Walls.Fits(stand, p.GetCollider().radius, p.GetCollider().height))
       { LastRefusal = "something in the way"; return; }
 

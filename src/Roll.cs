@@ -114,7 +114,7 @@ namespace Parkour
                 return;
             }
 
-            //: Direction of the roll: moving, roll along the movement;
+            // Direction of the roll: moving, roll along the movement;
             // standing still or with too little speed in the air, roll the
             // way you move or face.
             Vector3 flat = new Vector3(_airVel.x, 0, _airVel.z);
@@ -122,7 +122,7 @@ namespace Parkour
             if (flat.sqrMagnitude < 0.01f) flat = p.transform.forward;
             flat.y = 0;
 
-            //: The game's dodge roll
+            // The game's dodge roll
             Dodge(p, flat.normalized);
             Feel.RollLanding(p, fall);
             Moves.Raise(p, 1f);
@@ -146,7 +146,7 @@ namespace Parkour
             bool crouched = Time.time - _pressAt <= Window(p);
             Vector3 run = new Vector3(_airVel.x, 0, _airVel.z);
 
-            //: Low and crouched: a slide, not a dodge roll
+            // Low and crouched: a slide, not a dodge roll
             if (crouched && height <= Plugin.LandingSlideMax.Value)
             {
                 // This landing uses up the press, so it can't also count for the next one.
@@ -156,7 +156,7 @@ namespace Parkour
             }
 
             bool byKey = crouched && Plugin.LandingRoll.Value;
-            //: "Roll by yourself when you land moving forward"
+            // "Roll by yourself when you land moving forward"
             bool auto = !byKey && Plugin.AutoRoll.Value && AutoUnlocked(p) && height > 4f && Forward(p, run, 2f)
                 && Compat.WebMove() == 0 && !Compat.WebLately(1f);
             if (!byKey && !auto) return false;
@@ -188,7 +188,7 @@ namespace Parkour
                 if (damage > 0 && Plugin.LandingRoll.Value && Plugin.Enabled.Value) Moves.Hint(p, "parkour_hint_roll");
                 return;
             }
-            //: From the safe height on, what damage there is: the game's fall
+            // From the safe height on, what damage there is: the game's fall
             // rule (100 from 16 m on), times the roll's share of it
             float full = Mathf.Clamp01((height - SafeHeight(p)) / 16f) * 100f * (Plugin.RollDamageShare.Value / 100f);
             float before = damage;
