@@ -379,11 +379,11 @@ internal static class Look
             return;
         }
 
-        // left weights the right leg over PullOver 0 to 0.5. right2 weights the left leg over 0.5
+        // lead weights the right leg over PullOver 0 to 0.5. follow weights the left leg over 0.5
         // to 1, so the right leg leads onto the shelf.
-        float left = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(over * 2f)), right2 = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(over * 2f - 1f));
-        LegAt(b.RLeg, b.RKnee, b.RFoot, b.RToeAxis, b.RTopAxis, Vector3.Lerp(rFoot, shelf + right * 0.1f, left), Vector3.Lerp(pole, forward * 0.3f + Vector3.up, left), Vector3.Lerp(-n, forward - Vector3.up * 0.5f, left), w);
-        LegAt(b.LLeg, b.LKnee, b.LFoot, b.LToeAxis, b.LTopAxis, Vector3.Lerp(lFoot, shelf - n * 0.15f - right * 0.1f, right2), Vector3.Lerp(pole, forward * 0.3f + Vector3.up, right2), Vector3.Lerp(-n, forward - Vector3.up * 0.5f, right2), w);
+        float lead = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(over * 2f)), follow = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(over * 2f - 1f));
+        LegAt(b.RLeg, b.RKnee, b.RFoot, b.RToeAxis, b.RTopAxis, Vector3.Lerp(rFoot, shelf + right * 0.1f, lead), Vector3.Lerp(pole, forward * 0.3f + Vector3.up, lead), Vector3.Lerp(-n, forward - Vector3.up * 0.5f, lead), w);
+        LegAt(b.LLeg, b.LKnee, b.LFoot, b.LToeAxis, b.LTopAxis, Vector3.Lerp(lFoot, shelf - n * 0.15f - right * 0.1f, follow), Vector3.Lerp(pole, forward * 0.3f + Vector3.up, follow), Vector3.Lerp(-n, forward - Vector3.up * 0.5f, follow), w);
     }
 
     private static void SlidingBody(Body b)
@@ -538,8 +538,8 @@ internal static class Look
         if (ahead.sqrMagnitude < 0.0001f || toes.sqrMagnitude < 1e-6f) return;
         // Maps the foot's measured local toe and top axes onto the wanted world frame. After this,
         // foot.rotation times toeAxis points along toes.
-        var golden = Quaternion.LookRotation(toes.normalized, ahead.normalized) * Quaternion.Inverse(Quaternion.LookRotation(toeAxis, topAxis));
-        foot.rotation = w >= 1f ? golden : Quaternion.Slerp(foot.rotation, golden, w);
+        var wanted = Quaternion.LookRotation(toes.normalized, ahead.normalized) * Quaternion.Inverse(Quaternion.LookRotation(toeAxis, topAxis));
+        foot.rotation = w >= 1f ? wanted : Quaternion.Slerp(foot.rotation, wanted, w);
     }
 
     private static void FootAxes(Player p, Transform foot, Transform toe, out Vector3 toeAxis, out Vector3 topAxis)
@@ -591,24 +591,24 @@ internal static class Look
 
         var side = b.ShimmySide;
         var front = side > 0 ? 1 : -1;
-        var send = b.LastHand == front ? -front : front;
-        var plant = send > 0 ? b.RGrip : b.LGrip;
-        var home = send > 0 ? rHome : lHome;
+        var hand = b.LastHand == front ? -front : front;
+        var plant = hand > 0 ? b.RGrip : b.LGrip;
+        var home = hand > 0 ? rHome : lHome;
         // Signed distance the hand lags behind its home in the direction of travel (+ = behind).
-        var step = -Vector3.Dot(plant - home, right * side);
+        var behind = -Vector3.Dot(plant - home, right * side);
         // The step length grows from 0.1 at rest to 0.28 at speed 3. Speed 1.5 gives 0.19.
-        var forward = 0.1f + 0.06f * Mathf.Clamp(b.ShimmySpeed, 0f, 3f);
+        var stride = 0.1f + 0.06f * Mathf.Clamp(b.ShimmySpeed, 0f, 3f);
 
         // The leading hand steps unless it is already more than 2 cm ahead. The trailing hand
         // waits until it is 3 cm behind and steps only 35% as far.
-        if (send == front && step > -0.02f)
+        if (hand == front && behind > -0.02f)
         {
-            Step(b, front, plant, home + right * side * forward);
+            Step(b, front, plant, home + right * side * stride);
             return;
         }
-        if (send != front && step > 0.03f)
+        if (hand != front && behind > 0.03f)
         {
-            Step(b, -front, plant, home + right * side * forward * 0.35f);
+            Step(b, -front, plant, home + right * side * stride * 0.35f);
         }
     }
 

@@ -81,8 +81,8 @@ internal static class Tools
         {
             if (args.Length < 2 || !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float level))
             { error("parkour skill <level 0-100>"); yield break; }
-            object skills = AccessTools.Method(typeof(Skills), "GetSkill")?.Invoke(player.GetSkills(), new object[] { Skill.Type });
-            if (skills is not Skills.Skill reached) { error("could not reach the skill"); yield break; }
+            object found = AccessTools.Method(typeof(Skills), "GetSkill")?.Invoke(player.GetSkills(), new object[] { Skill.Type });
+            if (found is not Skills.Skill reached) { error("could not reach the skill"); yield break; }
             reached.m_level = Mathf.Clamp(level, 0f, 100f);
             // The accumulator is zeroed so progress toward the next level starts over at the new
             // level.

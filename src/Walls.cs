@@ -156,12 +156,12 @@ namespace Parkour
 
                 // This point is back at the origin's column, 0.15 below the top, so a forward ray
                 // meets the face just under the edge.
-                Vector3 did = new Vector3(origin.x, down.point.y - 0.15f, origin.z);
+                Vector3 below = new Vector3(origin.x, down.point.y - 0.15f, origin.z);
                 Vector3 edge, normal;
                 Collider face;
                 // The ray runs 0.1 past the probe so that a face right at the probe point is still
                 // hit.
-                if (Physics.Raycast(did, forward, out RaycastHit front, reach + 0.1f, Mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(below, forward, out RaycastHit front, reach + 0.1f, Mask, QueryTriggerInteraction.Ignore))
                 {
                     // Anything in front that isn't a solid, steep face rules the ledge out.
                     if (!Steep(front.normal) || !Solid(front.collider)) return false;
@@ -180,9 +180,9 @@ namespace Parkour
                     // below it. The first step without flat enough ground stops it.
                     for (float back = 0.05f; back <= reach; back += 0.05f)
                     {
-                        Vector3 pixel = down.point - forward * back;
-                        pixel.y = down.point.y + 0.3f;
-                        if (!Physics.Raycast(pixel, Vector3.down, out RaycastHit found, 0.45f,
+                        Vector3 above = down.point - forward * back;
+                        above.y = down.point.y + 0.3f;
+                        if (!Physics.Raycast(above, Vector3.down, out RaycastHit found, 0.45f,
                                 Mask, QueryTriggerInteraction.Ignore) || found.normal.y < 0.7f) break;
                         deep = found.point;
                     }
@@ -274,9 +274,9 @@ namespace Parkour
             // has none, and at most 1.2.
             for (float back = 0.05f; back <= 1.2f; back += 0.05f)
             {
-                Vector3 pixel = facePoint - normal * back;
-                pixel.y = topY + 0.3f;
-                if (!Physics.Raycast(pixel, Vector3.down, out RaycastHit hit, 0.45f,
+                Vector3 above = facePoint - normal * back;
+                above.y = topY + 0.3f;
+                if (!Physics.Raycast(above, Vector3.down, out RaycastHit hit, 0.45f,
                         Mask, QueryTriggerInteraction.Ignore) || hit.normal.y < 0.7f) break;
                 depth = back;
             }
